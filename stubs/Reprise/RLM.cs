@@ -77,14 +77,12 @@ namespace Reprise
         }
 
         /// <summary>
-        /// Lists the file's products, or those of one name and version; 0 when there is none.
+        /// Lists the file's products; 0 when there is none.
         /// </summary>
         public static nint rlm_products(nint handle, string product, string version)
         {
             LicenseFile file = Find<LicenseFile>(handle);
-            List<string[]> products = file == null ? new List<string[]>() : file.Products
-                .Where(p => (product == null || p[0] == product) && (version == null || p[1] == version)).ToList();
-            return products.Count == 0 ? 0 : Open(new ProductList { Products = products });
+            return file == null || file.Products.Count == 0 ? 0 : Open(new ProductList { Products = file.Products });
         }
 
         public static int rlm_product_first(nint products)
@@ -148,18 +146,7 @@ namespace Reprise
 
         public static IntPtr rlm_errstring(nint license, nint handle, byte[] buffer)
         {
-            int status = license != 0 ? rlm_license_stat(license) : rlm_stat(handle);
-            switch (status)
-            {
-                case 0:
-                    return ToPointer("");
-                case NotRead:
-                    return ToPointer("The license file could not be read");
-                case AllInUse:
-                    return ToPointer("All licenses in use");
-                default:
-                    return ToPointer("Bad handle");
-            }
+            return ToPointer(rlm_license_stat(license) == AllInUse ? "All licenses in use" : "Bad handle");
         }
 
         public static int rlm_checkin(nint license)
