@@ -134,12 +134,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class DocumentCollectionEventArgs : EventArgs
     {
-        public DocumentCollectionEventArgs(Document document)
-        {
-            Document = document;
-        }
-
-        public Document Document { get; }
     }
 
     public enum DocumentLockMode
@@ -151,14 +145,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class DocumentLockModeChangedEventArgs : EventArgs
     {
-        public DocumentLockModeChangedEventArgs(Document document, string globalCommandName, DocumentLockMode currentMode)
+        public DocumentLockModeChangedEventArgs(string globalCommandName, DocumentLockMode currentMode)
         {
-            Document = document;
             GlobalCommandName = globalCommandName;
             CurrentMode = currentMode;
         }
-
-        public Document Document { get; }
 
         public string GlobalCommandName { get; }
 
@@ -185,7 +176,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Document document = new Document(name);
             documents.Add(document);
             MdiActiveDocument = document;
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
+            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs());
             return document;
         }
 
@@ -194,7 +185,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// </summary>
         public void Close(Document document)
         {
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
+            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs());
             documents.Remove(document);
             MdiActiveDocument = documents.LastOrDefault();
         }
@@ -204,7 +195,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// </summary>
         public void RaiseLockModeChanged(string globalCommandName, DocumentLockMode currentMode)
         {
-            DocumentLockModeChanged?.Invoke(this, new DocumentLockModeChangedEventArgs(MdiActiveDocument, globalCommandName, currentMode));
+            DocumentLockModeChanged?.Invoke(this, new DocumentLockModeChangedEventArgs(globalCommandName, currentMode));
         }
     }
 
