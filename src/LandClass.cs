@@ -234,11 +234,11 @@ namespace RegClass
 
         }
         /// <summary>
-        /// This unhooks from the active document, which may not be the one being destroyed.
+        /// This unhooks from the document being destroyed.
         /// </summary>
         void DocumentManager_DocumentToBeDestroyed(object sender, DocumentCollectionEventArgs e)
         {
-            Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+            Document doc = e.Document;
             if (doc != null)
             {
                 doc.CommandWillStart -= new Autodesk.AutoCAD.ApplicationServices.CommandEventHandler(Doc_CommandWillStart);
@@ -298,8 +298,9 @@ namespace RegClass
         /// <summary>
         /// Copies files from the first subfolder whose name contains MENU into the per-user Menu
         /// folder. If Menu.txt exists in the add-in folder, all files are overwritten and the
-        /// marker is deleted; otherwise only missing files are copied, so the user's copies are
-        /// kept.
+        /// marker is deleted, unless a Land4 menu is registered: LoadLand4Menu then reloads it, and
+        /// that MENULOAD deletes the marker. Otherwise only missing files are copied, so the user's
+        /// copies are kept.
         /// </summary>
         private  void CheckOrCreateMenuDirectory()
         {
@@ -345,8 +346,15 @@ namespace RegClass
                                         string destFile = System.IO.Path.Combine(targetDirName, fileName);
                                         System.IO.File.Copy(f, destFile, true);
                                     }
-                                    File.Delete(rmFile);
-                                    Log($"Copied all files to Menu directory: {srcDir} and deleted 'Menu.txt' file", true);
+                                    if (IsLand4MenuLoaded())
+                                    {
+                                        Log($"Copied all files to Menu directory: {srcDir}", true);
+                                    }
+                                    else
+                                    {
+                                        File.Delete(rmFile);
+                                        Log($"Copied all files to Menu directory: {srcDir} and deleted 'Menu.txt' file", true);
+                                    }
                                     break;
                                 }
                                 else
@@ -1606,9 +1614,10 @@ namespace RegClass
 
                 if (supportPath.Contains(currentPath))
                 {
-                    // Only the entry preceded by ";" is removed, together with that separator. For
-                    // example, "a;C:\X" becomes "a".
-                    supportPath = supportPath.Remove(supportPath.IndexOf(";" + currentPath), currentPath.Length + 1);
+                    // The entry is removed with the ";" before it; a first entry has none, so one is
+                    // put in front. For example, "a;C:\X" and "C:\X;a" both become "a".
+                    supportPath = (";" + supportPath).Remove((";" + supportPath).IndexOf(";" + currentPath), currentPath.Length + 1);
+                    supportPath = supportPath.StartsWith(";") ? supportPath.Substring(1) : supportPath;
                     
                     object[] args = { supportPath };
                     oFiles.GetType().InvokeMember("SupportPath", BindingFlags.SetProperty, null, oFiles, args);
@@ -1658,7 +1667,8 @@ namespace RegClass
 
                 if (supportPath.Contains(oldPath) && !oldPath.ToUpper().Equals(currentPath.ToUpper()))
                 {
-                    supportPath = supportPath.Remove(supportPath.IndexOf(";" + oldPath), oldPath.Length + 1);
+                    supportPath = (";" + supportPath).Remove((";" + supportPath).IndexOf(";" + oldPath), oldPath.Length + 1);
+                    supportPath = supportPath.StartsWith(";") ? supportPath.Substring(1) : supportPath;
 
                     object[] args = { supportPath };
                     oFiles.GetType().InvokeMember("SupportPath", BindingFlags.SetProperty, null, oFiles, args);
@@ -1748,8 +1758,8 @@ namespace RegClass
 
         /// <summary>
         /// Maps the last two letters of the culture name to a menu file. For example, "da-DK" gives
-        /// DK and "en-GB" gives GB, which falls back to the Danish file. This assumes a name at
-        /// least two characters long.
+        /// DK and "en-GB" gives GB, the UK file; others fall back to the Danish file. This assumes a
+        /// name at least two characters long.
         /// </summary>
         string GetMenuFileNameFromCulture()
         {
@@ -1768,6 +1778,7 @@ namespace RegClass
                         break;
                     }
                 case "UK":
+                case "GB":
                     {
 
                         menuFileName = "land4uk.cuix";
@@ -1813,6 +1824,7 @@ namespace RegClass
                         break;
                     }
                 case "UK":
+                case "GB":
                     {
 
                         menuFileName = "land4uk.mnu";
@@ -2002,12 +2014,9 @@ namespace RegClass
                 bool alreadyLoaded = false;
 
 
-                int l = checkInModule.Length;
                 foreach (var m in modificationFiles)
                 {
-                    // This assumes every partial path is at least as long as the Menu folder path;
-                    // a shorter entry throws here.
-                    if (m.Substring(0, l).Equals(checkInModule.ToLower()))
+                    if (m.StartsWith(checkInModule, StringComparison.OrdinalIgnoreCase))
                     {
                         alreadyLoaded = true;
                         break;

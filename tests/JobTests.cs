@@ -125,15 +125,16 @@ namespace RegClass.Tests
             Start("0");
             CopyMenus();
             HoldLicense();
+            Register("land4dk.cuix");
             Acad.DocumentManager.RaiseLockModeChanged("(langstd \"SE\")", DocumentLockMode.ProtectedAutoWrite);
             Acad.DocumentManager.MdiActiveDocument.RunQueuedCommands();
-            Assert.Empty(Registered);
+            Assert.Equal(new[] { "land4dk.cuix" }, Registered);
 
             Host.Run("(langstd \"SE\")");
-            Assert.Equal(new[] { MenuEntry("se") }, Registered);
+            Assert.Equal(new[] { "land4dk.cuix", MenuEntry("se") }, Registered);
 
             Host.Run("(langstd \"UK\")");
-            Assert.Equal(new[] { MenuEntry("se") }, Registered);
+            Assert.Equal(new[] { "land4dk.cuix", MenuEntry("se") }, Registered);
             Assert.Contains("Customization file already loaded.", Output.ToString());
         }
 

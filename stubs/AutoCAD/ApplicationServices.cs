@@ -134,6 +134,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class DocumentCollectionEventArgs : EventArgs
     {
+        public DocumentCollectionEventArgs(Document document)
+        {
+            Document = document;
+        }
+
+        public Document Document { get; }
     }
 
     public enum DocumentLockMode
@@ -176,7 +182,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Document document = new Document(name);
             documents.Add(document);
             MdiActiveDocument = document;
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs());
+            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
             return document;
         }
 
@@ -185,7 +191,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// </summary>
         public void Close(Document document)
         {
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs());
+            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
             documents.Remove(document);
             MdiActiveDocument = documents.LastOrDefault();
         }
