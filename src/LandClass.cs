@@ -14,9 +14,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Reprise;
 using acad = Autodesk.AutoCAD.ApplicationServices.Application;
-using ac = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Acap = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using Acadap = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 
 
@@ -1696,11 +1694,11 @@ namespace RegClass
 
             try
             {
-                object svar = Acadap.GetSystemVariable("TRUSTEDPATHS");
+                object svar = Acap.GetSystemVariable("TRUSTEDPATHS");
                 if (svar != null && !svar.ToString().Contains(currentPath))
                 {
                     string newsvar = svar.ToString() + ";" + currentPath;
-                    Acadap.SetSystemVariable("TRUSTEDPATHS", newsvar);
+                    Acap.SetSystemVariable("TRUSTEDPATHS", newsvar);
                 }
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
@@ -1717,13 +1715,13 @@ namespace RegClass
 
             try
             {
-                object svar = Acadap.GetSystemVariable("TRUSTEDPATHS");
+                object svar = Acap.GetSystemVariable("TRUSTEDPATHS");
                 if (svar != null && svar.ToString().Contains(currentPath))
                 {
                     // Only the folder text is cut out, and its ";" stays. For example, "a;C:\X"
                     // becomes "a;".
                     string newsvar = svar.ToString().Remove(svar.ToString().IndexOf(currentPath), currentPath.Length);
-                    Acadap.SetSystemVariable("TRUSTEDPATHS", newsvar);
+                    Acap.SetSystemVariable("TRUSTEDPATHS", newsvar);
                 }
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
@@ -1740,11 +1738,11 @@ namespace RegClass
 
             try
             {
-                object svar = Acadap.GetSystemVariable("TRUSTEDPATHS");
+                object svar = Acap.GetSystemVariable("TRUSTEDPATHS");
                 if (svar != null && svar.ToString().Contains(oldVar))
                 {
                     string newsvar = svar.ToString().Remove(svar.ToString().IndexOf(oldVar), oldVar.Length);
-                    Acadap.SetSystemVariable("TRUSTEDPATHS", newsvar);
+                    Acap.SetSystemVariable("TRUSTEDPATHS", newsvar);
                 }
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
@@ -1883,7 +1881,7 @@ namespace RegClass
                 // bricscad_85.cuix
                 // acad_123.cuix
 
-                var menucustomizationFileName = $"{Acadap.GetSystemVariable("MENUNAME")}.cuix";
+                var menucustomizationFileName = $"{Acap.GetSystemVariable("MENUNAME")}.cuix";
                 string rmFile = currentPath + @"\Menu.txt";
                 CustomizationSection m_curCui = new CustomizationSection(menucustomizationFileName);
 
@@ -2006,7 +2004,7 @@ namespace RegClass
                 // bricscad_85.cuix
                 // acad_123.cuix
 
-                var menucustomizationFileName = $"{Acadap.GetSystemVariable("MENUNAME")}.cuix";
+                var menucustomizationFileName = $"{Acap.GetSystemVariable("MENUNAME")}.cuix";
                 CustomizationSection m_curCui = new CustomizationSection(menucustomizationFileName);
 
                 var modificationFiles = m_curCui.PartialCuiFiles;
@@ -2105,7 +2103,7 @@ namespace RegClass
                 // bricscad_85.cuix
                 // acad_123.cuix
 
-                var menucustomizationFileName = $"{Acadap.GetSystemVariable("MENUNAME")}.cuix";
+                var menucustomizationFileName = $"{Acap.GetSystemVariable("MENUNAME")}.cuix";
                 CustomizationSection m_curCui = new CustomizationSection(menucustomizationFileName);
                 var modificationFiles = m_curCui.PartialCuiFiles;
 
@@ -2143,7 +2141,7 @@ namespace RegClass
                 // bricscad_85.cuix
                 // acad_123.cuix
 
-                var menucustomizationFileName = $"{Acadap.GetSystemVariable("MENUNAME")}.cuix";
+                var menucustomizationFileName = $"{Acap.GetSystemVariable("MENUNAME")}.cuix";
                 CustomizationSection m_curCui = new CustomizationSection(menucustomizationFileName);
                 var modificationFiles = m_curCui.PartialCuiFiles;
 
@@ -2217,7 +2215,7 @@ namespace RegClass
                 // bricscad_85.cuix
                 // acad_123.cuix
 
-                var menucustomizationFileName = $"{Acadap.GetSystemVariable("MENUNAME")}.cuix";
+                var menucustomizationFileName = $"{Acap.GetSystemVariable("MENUNAME")}.cuix";
                 CustomizationSection m_curCui = new CustomizationSection(menucustomizationFileName);
                 var modificationFiles = m_curCui.PartialCuiFiles;
 
