@@ -252,7 +252,7 @@ namespace RegClass
             if (Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument != null)
             {
                 AddSupportPath();
-                SetSystemVariable();
+                AddTrustedPath();
                 RunItForEveryDocument();
 
                 // A new document does not check out again. It only reflects whether a handle is
@@ -468,7 +468,7 @@ namespace RegClass
                         else
                         {
                             AddSupportPath();
-                            SetSystemVariable();
+                            AddTrustedPath();
 
                             if (license == 0)
                             {
@@ -510,7 +510,7 @@ namespace RegClass
                         // licence.
                         if (AcadVersion >= 24){
 
-                            RemoveSystemVariable();
+                            RemoveTrustedPath();
                             RemoveSupportPath();
                             
                             if (license != 0)
@@ -1687,7 +1687,7 @@ namespace RegClass
         /// Adds the add-in folder to TRUSTEDPATHS so its files load without a security prompt. It
         /// is skipped when the text already contains the folder.
         /// </summary>
-        void SetSystemVariable()
+        void AddTrustedPath()
         {
             Document doc = acad.DocumentManager.MdiActiveDocument;
             Editor ed = acad.DocumentManager.MdiActiveDocument.Editor;
@@ -1703,12 +1703,12 @@ namespace RegClass
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
             {
-                Log($"Error in SetSystemVariable(): " + ex.Message, true);
+                Log($"Error in AddTrustedPath(): " + ex.Message, true);
             }
 
 
         }
-        void RemoveSystemVariable()
+        void RemoveTrustedPath()
         {
             Document doc = acad.DocumentManager.MdiActiveDocument;
             Editor ed = acad.DocumentManager.MdiActiveDocument.Editor;
@@ -1726,12 +1726,12 @@ namespace RegClass
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
             {
-                Log($"Error in RemoveSystemVariable(): " + ex.Message, true);
+                Log($"Error in RemoveTrustedPath(): " + ex.Message, true);
             }
 
 
         }
-        void RemoveLand4OldSystemVariable(string oldVar)
+        void RemoveLand4OldTrustedPath(string oldPath)
         {
             Document doc = acad.DocumentManager.MdiActiveDocument;
             Editor ed = acad.DocumentManager.MdiActiveDocument.Editor;
@@ -1739,15 +1739,15 @@ namespace RegClass
             try
             {
                 object svar = Acap.GetSystemVariable("TRUSTEDPATHS");
-                if (svar != null && svar.ToString().Contains(oldVar))
+                if (svar != null && svar.ToString().Contains(oldPath))
                 {
-                    string newsvar = svar.ToString().Remove(svar.ToString().IndexOf(oldVar), oldVar.Length);
+                    string newsvar = svar.ToString().Remove(svar.ToString().IndexOf(oldPath), oldPath.Length);
                     Acap.SetSystemVariable("TRUSTEDPATHS", newsvar);
                 }
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
             {
-                Log($"Error in RemoveLand4OldSystemVariable(): " + ex.Message, true);
+                Log($"Error in RemoveLand4OldTrustedPath(): " + ex.Message, true);
             }
 
 
@@ -1875,7 +1875,7 @@ namespace RegClass
             try
             {
                 AddSupportPath();
-                SetSystemVariable();
+                AddTrustedPath();
 
                 // Find a platform independent way to get the customization file name for the current product version Autocad/BricsCad.
                 // bricscad_85.cuix
@@ -1998,7 +1998,7 @@ namespace RegClass
             try
             {
                 AddSupportPath();
-                SetSystemVariable();
+                AddTrustedPath();
 
                 // Find a platform independent way to get the customization file name for the current product version Autocad/BricsCad.
                 // bricscad_85.cuix
@@ -2299,7 +2299,7 @@ namespace RegClass
                     oldPath = RemoveLand4OldSupportPath(Land4OldPath);
                     if (oldPath != "")
                     {
-                        RemoveLand4OldSystemVariable(oldPath);
+                        RemoveLand4OldTrustedPath(oldPath);
                     }
 
                 }
@@ -2318,7 +2318,7 @@ namespace RegClass
                 oldPath = RemoveLand4OldSupportPath("");
                 if (oldPath != "")
                 {
-                    RemoveLand4OldSystemVariable(oldPath);
+                    RemoveLand4OldTrustedPath(oldPath);
                 }
 
 
