@@ -86,12 +86,12 @@ namespace RegClass
             Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.DocumentCreated += DocumentManager_DocumentCreated;
             Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.DocumentToBeDestroyed += DocumentManager_DocumentToBeDestroyed;
             Autodesk.AutoCAD.ApplicationServices.Application.BeginQuit += Application_BeginQuit;
-            Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.DocumentLockModeChanged += VetoCommandIfInList;
+            Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.DocumentLockModeChanged += VetoLangstdCommand;
 
             if (Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.CurrentDocument != null)
             {
                 Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("FILEDIA", 1);
-                RunItForEveryDocument();
+                HookCommandWillStart();
 
                 object AutoCADversion = Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("ACADVER");
                 if (AutoCADversion != null)
@@ -253,7 +253,7 @@ namespace RegClass
             {
                 AddSupportPath();
                 AddTrustedPath();
-                RunItForEveryDocument();
+                HookCommandWillStart();
 
                 // A new document does not check out again. It only reflects whether a handle is
                 // already held from an earlier check.
@@ -281,7 +281,7 @@ namespace RegClass
 
 
         }
-        private void RunItForEveryDocument()
+        private void HookCommandWillStart()
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             if (doc != null)
@@ -449,9 +449,9 @@ namespace RegClass
             try
             {
 
-                string cmdStringBag = e.GlobalCommandName;
+                string commandName = e.GlobalCommandName;
 
-                if (cmdStringBag == "MENULOAD" || cmdStringBag == "CUILOAD" || cmdStringBag == "CUI" || cmdStringBag == "MENUUNLOAD" || cmdStringBag == "CUIUNLOAD" )
+                if (commandName == "MENULOAD" || commandName == "CUILOAD" || commandName == "CUI" || commandName == "MENUUNLOAD" || commandName == "CUIUNLOAD" )
                 {
 
                     if (IsLand4MenuLoaded())
@@ -2289,10 +2289,10 @@ namespace RegClass
             if (Land4OldPath != "")
             {
                 string suffix = @"\Land4425\Menu";
-                string Land4424TargetDirName = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + suffix;
+                string targetDirName = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + suffix;
 
                 if (!Land4OldPath.ToUpper().Equals(currentPath.ToUpper()) &&
-                    !Land4OldPath.ToUpper().Equals(Land4424TargetDirName.ToUpper())
+                    !Land4OldPath.ToUpper().Equals(targetDirName.ToUpper())
                     )
                 {
                     UnloadLand4Menu();
@@ -2563,7 +2563,7 @@ namespace RegClass
         /// Watches lock changes for a "langstd" command. The ProtectedAutoWrite form cancels it
         /// with two Esc characters and loads the menu for the two letters at fixed offsets.
         /// </summary>
-        void VetoCommandIfInList(object sender, DocumentLockModeChangedEventArgs e)
+        void VetoLangstdCommand(object sender, DocumentLockModeChangedEventArgs e)
         {
             Document doc = acad.DocumentManager.MdiActiveDocument;
             try
@@ -2604,7 +2604,7 @@ namespace RegClass
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
             {
-                Log("AutoCAD error, VetoCommandIfInList(): " + ex.Message, true);
+                Log("AutoCAD error, VetoLangstdCommand(): " + ex.Message, true);
             }
 
         }
