@@ -1578,8 +1578,6 @@ namespace RegClass
 
                 string supportPath = (string)oFiles.GetType().InvokeMember("SupportPath", BindingFlags.GetProperty, null, oFiles, null);
 
-                var paths = supportPath.Split(';');
-
                 if (!supportPath.Contains(currentPath))
                 {
                     supportPath += ";" + currentPath;
@@ -1607,8 +1605,6 @@ namespace RegClass
                 object oFiles = oPref.GetType().InvokeMember("Files", BindingFlags.GetProperty, null, oPref, null);
 
                 string supportPath = (string)oFiles.GetType().InvokeMember("SupportPath", BindingFlags.GetProperty, null, oFiles, null);
-
-                var paths = supportPath.Split(';');
 
                 if (supportPath.Contains(currentPath))
                 {
@@ -1689,9 +1685,6 @@ namespace RegClass
         /// </summary>
         void AddTrustedPath()
         {
-            Document doc = acad.DocumentManager.MdiActiveDocument;
-            Editor ed = acad.DocumentManager.MdiActiveDocument.Editor;
-
             try
             {
                 object svar = Acap.GetSystemVariable("TRUSTEDPATHS");
@@ -1710,9 +1703,6 @@ namespace RegClass
         }
         void RemoveTrustedPath()
         {
-            Document doc = acad.DocumentManager.MdiActiveDocument;
-            Editor ed = acad.DocumentManager.MdiActiveDocument.Editor;
-
             try
             {
                 object svar = Acap.GetSystemVariable("TRUSTEDPATHS");
@@ -1733,9 +1723,6 @@ namespace RegClass
         }
         void RemoveLand4OldTrustedPath(string oldPath)
         {
-            Document doc = acad.DocumentManager.MdiActiveDocument;
-            Editor ed = acad.DocumentManager.MdiActiveDocument.Editor;
-
             try
             {
                 object svar = Acap.GetSystemVariable("TRUSTEDPATHS");
@@ -2055,19 +2042,15 @@ namespace RegClass
 
 
         /// <summary>
-        /// Queues CUILOAD with echo and dialogs off. The saved values are not restored here; later
-        /// menu-command handlers set FILEDIA back to 1.
+        /// Queues CUILOAD with echo and dialogs off. They are not restored here; later menu-command
+        /// handlers set FILEDIA back to 1.
         /// </summary>
         void LoadMyCui(string cuiFile)
 
         {
 
             DocumentCollection docs = acad.DocumentManager;
-            Editor ed = docs.MdiActiveDocument.Editor;
             Document activeDoc = docs.MdiActiveDocument;
-
-            object cmdEcho = acad.GetSystemVariable("CMDECHO");
-            object fileDia = acad.GetSystemVariable("FILEDIA");
 
             acad.SetSystemVariable("CMDECHO", 0);
             acad.SetSystemVariable("FILEDIA", 0);
@@ -2131,10 +2114,6 @@ namespace RegClass
         {
             string unloadmenu = "";
             Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
-            string WorkingDocumentName = doc.Name;
-            Editor ed = doc.Editor;
-            object cmdEcho = acad.GetSystemVariable("CMDECHO");
-            object fileDia = acad.GetSystemVariable("FILEDIA");
             try
             {
                 // Find a platform independent way to get the customization file name for the current product version Autocad/BricsCad.
@@ -2143,7 +2122,6 @@ namespace RegClass
 
                 var menucustomizationFileName = $"{Acap.GetSystemVariable("MENUNAME")}.cuix";
                 CustomizationSection m_curCui = new CustomizationSection(menucustomizationFileName);
-                var modificationFiles = m_curCui.PartialCuiFiles;
 
                 acad.SetSystemVariable("CMDECHO", 0);
                 acad.SetSystemVariable("FILEDIA", 0);
@@ -2227,15 +2205,14 @@ namespace RegClass
 
                     foreach (var m in modificationFiles)
                     {
-                        path = m.ToString();
+                        path = m;
 
                         if (path.ToUpper().Contains("LAND4425"))
                         {
-                            var langPath = path;
-                            if (langPath.Equals(dk_file_path) ||
-                                langPath.Equals(uk_file_path) ||
-                                langPath.Equals(se_file_path) ||
-                                langPath.Equals(de_file_path)
+                            if (path.Equals(dk_file_path) ||
+                                path.Equals(uk_file_path) ||
+                                path.Equals(se_file_path) ||
+                                path.Equals(de_file_path)
                                 )
                             {
 
@@ -2245,7 +2222,7 @@ namespace RegClass
                             {
                                 // This rebuilds the folder without its last part. For example,
                                 // "c:\a\land4425\land4dk.cuix" gives "c:\a\land4425".
-                                var info = langPath.Split('\\');
+                                var info = path.Split('\\');
                                 for (int i = 0; i < info.Length - 1; i++)
                                 {
                                     oldPath += info[i];
@@ -2332,8 +2309,6 @@ namespace RegClass
         [CommandMethod("LINFO")]
         public void LicData()
         {
-            Editor ed = acad.DocumentManager.MdiActiveDocument.Editor;
-
             DlgMode licWarnMode = DlgMode.T10;
             string ex = "";
 
@@ -2462,8 +2437,6 @@ namespace RegClass
         [CommandMethod("UNLOADLIC")]
         public void UnloadLic()
         {
-            Editor ed = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
-
             string licenseFileName = "";
             string foundLicenseFile = "";
             try
@@ -2658,7 +2631,7 @@ namespace RegClass
             {
                 if (File.Exists(Path.Combine(assemblyPath, "ImportLISPKoter.dll")))
                 {
-                    Assembly assembly = Assembly.LoadFrom(Path.Combine(assemblyPath, "ImportLISPKoter.dll"));
+                    Assembly.LoadFrom(Path.Combine(assemblyPath, "ImportLISPKoter.dll"));
                 }
 
 
