@@ -13,7 +13,7 @@ using Acad = Autodesk.AutoCAD.ApplicationServices.Application;
 namespace RegClass.Tests
 {
     /// <summary>
-    /// One test a job of ../shared/JOBS.md, run as the host example runs it.
+    /// One test for each job of the add-in, run as the host example runs it.
     /// </summary>
     public class JobTests : AddInTest
     {
